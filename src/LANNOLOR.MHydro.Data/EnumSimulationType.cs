@@ -1,0 +1,8 @@
+namespace LANNOLOR.MHydro.Data
+{
+    public enum EnumSimulationType
+    {
+        RR,
+        RR_MB
+    }
+}
