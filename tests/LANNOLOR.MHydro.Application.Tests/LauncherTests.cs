@@ -41,7 +41,7 @@ namespace LANNOLOR.MHydro.Application.Tests
         {
             File.WriteAllText(Path.Combine(folder, "model.mhydro"), $@"[MIKEHYDRO]
    [MH_SimSpec]
-      SimulationType = '{type}'   // as the GUI writes it
+      SimulationType = '{type}'
       [MH_SimSpec_Modules_MB]
          ExecuteEngine_RR = true
          ExecuteEngine_MB = true
