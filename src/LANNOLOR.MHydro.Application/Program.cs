@@ -240,7 +240,7 @@ namespace LANNOLOR.MHydro.Application
             info.Arguments        = "\"" + inputfile + "\"";
 
             rc =- 1;
-            int delayBeforeStart  = 100;  //msec wait between each cloning of the progress files
+            int delayBetweenClones  = 100;  //msec wait between each cloning of the progress files
             
             using (Process process = Process.Start(info))
             {
@@ -249,10 +249,10 @@ namespace LANNOLOR.MHydro.Application
 
                 while (!process.HasExited)
                 {
-                    //Frequently (based on delayBeforeStart) clone log file contents from spiFile (Simulation Progress File) and logfile
+                    //Frequently (based on delayBetweenClones) clone log file contents from spiFile (Simulation Progress File) and logfile
                     spiFileCloner.CloneSourceLogFileToEndOfStream();
                     logFileCloner.CloneSourceLogFileToEndOfStream();
-                    Thread.Sleep(delayBeforeStart);
+                    Thread.Sleep(delayBetweenClones);
                 }
                 //Make it sure that the logfile contents have been received
                 logFileCloner.CloneSourceLogFileToEndOfStream();
