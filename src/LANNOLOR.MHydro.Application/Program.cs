@@ -239,7 +239,7 @@ namespace LANNOLOR.MHydro.Application
             info.WindowStyle      = ProcessWindowStyle.Hidden;
             info.Arguments        = "\"" + inputfile + "\"";
 
-            rc =- 1;
+            rc = -1;
             int delayBetweenClones  = 100;  //msec wait between each cloning of the progress files
             
             using (Process process = Process.Start(info))
