@@ -134,7 +134,7 @@ namespace LANNOLOR.MHydro.Application
         }
 
         /// <summary>
-        /// ParseArgument
+        /// ParseArguments
         /// </summary>
         /// <param name="args"></param>
         /// <param name="bAnyEngineSpec"></param>
@@ -163,7 +163,7 @@ namespace LANNOLOR.MHydro.Application
         }
 
         /// <summary>
-        /// ParseMHydroFileForEngines
+        /// LookupEnginesFromMHydroFile
         /// </summary>
         /// <param name="MHydroFile"></param>
         /// <param name="bWM"></param>
