@@ -281,8 +281,7 @@ namespace LANNOLOR.MHydro.Application
             string dir = Path.GetDirectoryName(filepath);
             string ext = Path.GetExtension(filepath);
 
-            string updfile = Path.Combine(dir, file + postFix + ext);
-            return updfile;
+            return Path.Combine(dir, file + postFix + ext);
         }
     }
 }
